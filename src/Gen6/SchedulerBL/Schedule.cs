@@ -611,9 +611,10 @@ namespace Solution.SchedulerBL.ActionManager
 
                 foreach (var kvp in similar)
                 {
-                    _logger.Debug("   Found {0} generic actions");
-                    kvp.Value.Execute(ReinstateScheduledGenericAction);
+                    _logger.Debug("   Found {0} generic actions", similar.Count);
+                    _pendingGenericActions.Remove(kvp.Key);
                     _runningGenericQueue.Add(kvp.Value);
+                    kvp.Value.Execute(ReinstateScheduledGenericAction);
                     _logger.Debug("   Generic action {0} added to running queue.", kvp.Value);
                 }
             }
@@ -655,6 +656,11 @@ namespace Solution.SchedulerBL.ActionManager
         /// <param name="action">GenericScheduledAction implementation class.</param>
         public void ReinstateScheduledGenericAction(GenericScheduledAction action)
         {
+            lock (ExecutionLock)
+            {
+                _runningGenericQueue.Remove(action);
+                AddGenericTaskToSchedule(action);
+            }
         }
 
         /// <summary> 

@@ -1,0 +1,11 @@
+namespace Solution.Types.InferenceEngine.Enums
+{
+    public enum IntervalUnit
+    {
+        Seconds,
+        Minutes,
+        Hours,
+        Days,
+        Weeks
+    }
+}
