@@ -1,7 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Linq;
+using System.Threading;
+using Solution.InferenceEngineCore.Reasoners;
+using Solution.ServiceCore.Actions;
+using Solution.ServiceCore.Helpers;
+using Solution.Types.InferenceEngine.Enums;
 using Solution.Types.InferenceEngine.KnowledgeClasses;
-using VAIOCareToolkit.Plugins;
 using Xunit;
+using static SchedulerTests.ModuleHarness;
 
 namespace SchedulerTests
 {
@@ -16,12 +24,218 @@ namespace SchedulerTests
             using (var harness = new ModuleHarness())
             {
                 Assert.True(harness.Module.IsInitialized);
-                var client = ScheduleClient.Synchronize();
+                using (var client = ScheduleClient.Synchronize())
+                {
+                    harness.Publish("InferenceEngineInitialized");
+
+                    Assert.Equal(1, harness.DiagnosticsAsked);
+                    Assert.True(client.Receives(c => c.Packets > 0));
+                }
+            }
+        }
+
+        [Fact]
+        public void InferenceEngineInitialized_BuildsTheScheduleAndStartsTheTimer()
+        {
+            var before = DateTime.UtcNow;
+            using (var harness = new ModuleHarness())
+            {
+                harness.Knowledge.Diagnostics.AddRange(new[]
+                {
+                    Diagnostic("sc:recurring", delaySeconds: 60),
+                    Diagnostic("sc:ondemand", lifeCycle: DiagnosticLifeCycle.OnDemand),
+                    Diagnostic("sc:nouri", actionUri: " "),
+                    Diagnostic("sc:unhandled", actionUri: "ps:Get-Thing")
+                });
 
                 harness.Publish("InferenceEngineInitialized");
 
-                Assert.Equal(1, harness.DiagnosticsAsked);
-                Assert.True(client.Receives(c => c.Packets > 0));
+                Assert.InRange(Assert.Single(harness.PendingTimes("sc:recurring")), before.AddSeconds(59), DateTime.UtcNow.AddSeconds(60));
+                Assert.Single(harness.Schedule.PendingDiagnostics);
+                Assert.Equal(new[] { "sc:unhandled" }, harness.Builder.UnhandledDiagnostics.Select(d => d.Knowledge.Id));
+                Assert.True(harness.ActionManager.IsRunning);
+                Assert.Equal(5000, harness.ActionManager.ActivityTimerInterval);
+            }
+        }
+
+        [Fact]
+        public void DueDiagnostic_RunsReportsItsResultAndIsRescheduledAfterItsInterval()
+        {
+            var notes = new List<string>();
+            Action<string> saved = notes.Add;
+            ResovledSolutionReasoner.NoteSaved += saved;
+            try
+            {
+                using (var harness = new ModuleHarness())
+                {
+                    harness.Knowledge.Diagnostics.Add(Diagnostic("sc:resolved", lifeCycle: DiagnosticLifeCycle.ResolvedSymptom));
+                    harness.Publish("InferenceEngineInitialized");
+
+                    harness.Schedule.RunWorkers();
+                    Assert.Equal(new[] { "sc:resolved" }, harness.RunIds);
+                    Assert.Empty(harness.PendingTimes("sc:resolved"));
+
+                    var completed = DateTime.UtcNow;
+                    harness.Complete("sc:resolved", true);
+
+                    var result = Assert.Single(harness.PublishedAs("AssertDiagnosticResult"));
+                    Assert.Equal("True", result.Parameter);
+                    Assert.Equal("sc:resolved", ((PowerShellExecutionResultPayload)result.Data).Knowledge.Id);
+                    Assert.Equal(new[] { "sc:resolved" }, notes);
+                    Assert.InRange(Assert.Single(harness.PendingTimes("sc:resolved")), completed.AddSeconds(3599), DateTime.UtcNow.AddHours(1));
+                    Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
+                }
+            }
+            finally
+            {
+                ResovledSolutionReasoner.NoteSaved -= saved;
+            }
+        }
+
+        [Fact]
+        public void FeedbackGating_HoldsBackRetractsExpiredInferredAndSkipsUnlisted()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                var waiting = Diagnostic("sc:waiting", interval: 1, unit: IntervalUnit.Seconds);
+                var inferred = Diagnostic("sc:inferred");
+                harness.Knowledge.Diagnostics.AddRange(new[] { waiting, inferred, Diagnostic("sc:unlisted") });
+                var engine = new InferenceEngine(waiting, inferred);
+                engine.Agent.MissingFeedbacks.Add(new MissingFeedbackKnowledge { Id = "fb:waiting", Problem = "pr:waiting", AskForFeedbackOn = DateTime.UtcNow.AddDays(1) });
+                engine.Agent.InferredFeedbacks.Add(new InferredFeedbackKnowledge { Id = "fb:inferred", Problem = "pr:inferred", AskForFeedbackOn = DateTime.UtcNow.AddDays(-1) });
+                harness.Knowledge.InferenceEngine = engine;
+                harness.Publish("InferenceEngineInitialized");
+
+                harness.Schedule.RunWorkers();
+
+                Assert.Equal(new[] { "sc:inferred" }, harness.RunIds);
+                Assert.Equal(new[] { "fb:inferred" }, engine.Retracted);
+                Assert.Equal(new[] { "sc:waiting" }, harness.Schedule.RestrainDiagnostics.Keys.Select(d => d.Knowledge.Id));
+
+                engine.Agent.MissingFeedbacks.Clear();
+                Thread.Sleep(1100);
+                harness.Schedule.RunWorkers();
+
+                Assert.Equal(new[] { "sc:inferred", "sc:waiting" }, harness.RunIds);
+                Assert.Empty(harness.Schedule.RestrainDiagnostics);
+            }
+        }
+
+        [Fact]
+        public void KnowledgeStoreUpdated_RebuildsTheScheduleAndRestoresPersistedEntries()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:old"));
+                harness.Publish("InferenceEngineInitialized");
+                using (var client = ScheduleClient.Synchronize())
+                {
+                    Assert.True(client.Receives(c => c.Entries.Any(e => e.Id == "sc:old")));
+                    var runOn = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    harness.Knowledge.Diagnostics[0] = Diagnostic("sc:new", delaySeconds: 30);
+                    harness.Knowledge.PersistedSchedule.Add(new ScheduleKnowledge { Id = "sc:new", RunOn = runOn });
+
+                    harness.Publish("KnowledgeStoreUpdated");
+
+                    Assert.Equal(2, harness.DiagnosticsAsked);
+                    Assert.Empty(harness.PendingTimes("sc:old"));
+                    Assert.Contains(runOn, harness.PendingTimes("sc:new"));
+                    Assert.True(harness.ActionManager.IsRunning);
+                    Assert.True(client.Receives(c => c.Clears == 1 && c.Entries.Any(e => e.Id == "sc:new")));
+                }
+            }
+        }
+
+        [Fact]
+        public void Solve_RunsTheOnDemandDiagnosticsOnce()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:ondemand", lifeCycle: DiagnosticLifeCycle.OnDemand));
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:recurring", delaySeconds: 60));
+                harness.Publish("InferenceEngineInitialized");
+
+                harness.Publish("VAIOCareNavigation", "Solve");
+                Assert.Equal(new[] { "sc:ondemand" }, harness.RunIds);
+
+                harness.Complete("sc:ondemand", false);
+                Assert.Empty(harness.PendingTimes("sc:ondemand"));
+            }
+        }
+
+        [Fact]
+        public void Shutdownapp_ClosesTheHostStopsTheTimerAbortsRunsAndShutsPluginsDown()
+        {
+            var plugin = new Plugin("sh:");
+            using (var harness = new ModuleHarness(plugin))
+            {
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:running"));
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:pending", delaySeconds: 60));
+                harness.Publish("InferenceEngineInitialized");
+                harness.Schedule.RunWorkers();
+
+                harness.Publish("shutdownapp");
+
+                Assert.True(harness.Runs.Single().Token.IsCancellationRequested);
+                Assert.Equal(2, plugin.Shutdowns);
+                Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
+                Assert.Empty(harness.Schedule.PendingDiagnostics);
+                Assert.False(harness.ActionManager.IsRunning);
+                Assert.ThrowsAny<Exception>(() => ScheduleClient.Synchronize());
+            }
+        }
+
+        [Fact]
+        public void ScheduleInfoClient_ReceivesThePendingScheduleThenEachChange()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:pending", delaySeconds: 60));
+                harness.Publish("InferenceEngineInitialized");
+                harness.Schedule.AddGenericTaskToSchedule(new GenericAction("ga:first", DateTime.UtcNow.AddHours(1)));
+
+                using (var client = ScheduleClient.Synchronize())
+                {
+                    Assert.True(client.Receives(c => c.Entries.Any(e => e.Id == "sc:pending" && e.NextRunOn != null) &&
+                                                     c.Entries.Any(e => e.Id == "ga:first" && e.AskForFeedbackOn != null)));
+
+                    harness.Schedule.AddGenericTaskToSchedule(new GenericAction("ga:second", DateTime.UtcNow.AddHours(2)));
+                    Assert.True(client.Receives(c => c.Entries.Any(e => e.Id == "ga:second")));
+                }
+            }
+        }
+
+        [Fact]
+        public void GenericAction_RunsOnceAtItsEventAndAgainAfterItCompletes()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                var action = new GenericAction("ga:action", DateTime.UtcNow.AddSeconds(-1));
+                harness.Schedule.AddGenericTaskToSchedule(action);
+
+                harness.Schedule.RunWorkers();
+                harness.Schedule.RunWorkers();
+                Assert.Equal(1, action.Runs);
+
+                action.NextEvent = DateTime.UtcNow.AddSeconds(-1);
+                action.Complete();
+                harness.Schedule.RunWorkers();
+                Assert.Equal(2, action.Runs);
+            }
+        }
+
+        [Fact]
+        public void LatePlugin_SchedulesTheDiagnosticThatItHandles()
+        {
+            using (var harness = new ModuleHarness())
+            {
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:late", delaySeconds: 60, actionUri: "ps:Get-Thing"));
+                harness.Publish("InferenceEngineInitialized");
+                Assert.Empty(harness.PendingTimes("sc:late"));
+
+                harness.Container.ComposeExportedValue<IKnowledgeActionExecution<DiagnosticActionKnowledge>>(new Plugin("ps:"));
+
+                Assert.Single(harness.PendingTimes("sc:late"));
             }
         }
     }

@@ -49,6 +49,8 @@ namespace SchedulerTests
 
         public ModuleHarness(params Plugin[] plugins)
         {
+            // Mono's WCF channels each hold a pool thread; its pool grows too slowly for a test run.
+            ThreadPool.SetMinThreads(32, 32);
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
             AppCore.WcfHosts.BaseAddress = "net.tcp://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
@@ -179,8 +181,10 @@ namespace SchedulerTests
     /// A schedule info client that keeps what it is sent.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class ScheduleClient : IScheduleInfoCallback
+    public class ScheduleClient : IScheduleInfoCallback, IDisposable
     {
+        private DuplexChannelFactory<IScheduleInfoContract> _factory;
+
         public readonly List<ScheduleData> Entries = new List<ScheduleData>();
         public int Packets;
         public int Clears;
@@ -188,9 +192,15 @@ namespace SchedulerTests
         public static ScheduleClient Synchronize()
         {
             var client = new ScheduleClient();
-            new DuplexChannelFactory<IScheduleInfoContract>(new InstanceContext(client), new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(AppCore.WcfHosts.AddressOf("Solution.Scheduler"))).CreateChannel().StartSynchronization();
+            client._factory = new DuplexChannelFactory<IScheduleInfoContract>(new InstanceContext(client), new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress(AppCore.WcfHosts.AddressOf("Solution.Scheduler")));
+            client._factory.CreateChannel().StartSynchronization();
             return client;
+        }
+
+        public void Dispose()
+        {
+            _factory.Abort();
         }
 
         public void ReceiveScheduleData(ScheduleDataPacket packet)
@@ -208,11 +218,90 @@ namespace SchedulerTests
         }
 
         /// <summary>
-        /// Waits up to 10 seconds for the condition that the client's messages should meet.
+        /// Waits up to 30 seconds for the condition that the client's messages should meet.
         /// </summary>
         public bool Receives(Func<ScheduleClient, bool> condition)
         {
-            return SpinWait.SpinUntil(() => { lock (Entries) return condition(this); }, 10000);
+            return SpinWait.SpinUntil(() => { lock (Entries) return condition(this); }, 30000);
+        }
+    }
+
+    /// <summary>
+    /// An inference engine that lists the given diagnostics, each showing a problem "pr:NAME" of its own.
+    /// </summary>
+    public class InferenceEngine : ISolutionInferenceEngine
+    {
+        private readonly List<DiagnosticActionKnowledge> _diagnostics;
+
+        public InferenceEngine(params DiagnosticActionKnowledge[] diagnostics)
+        {
+            _diagnostics = diagnostics.ToList();
+            Agent = new InferenceAgent();
+            Retracted = new List<string>();
+        }
+
+        public IEnumerable<DiagnosticActionKnowledge> Diagnostics
+        {
+            get { return _diagnostics; }
+        }
+
+        public IEnumerable<ProblemKnowledge> AllProblems
+        {
+            get { return _diagnostics.Select(d => new ProblemKnowledge { Id = "pr" + d.Id.Substring(2), SymptomIds = d.GeneratesSymptomIds }); }
+        }
+
+        public InferenceAgent Agent { get; private set; }
+
+        public List<string> Retracted { get; private set; }
+
+        public void UpdateInferences(string context)
+        {
+        }
+
+        public void RetractContextWithSubjectId(string subjectId)
+        {
+            Retracted.Add(subjectId);
+            Agent.InferredFeedbacks.RemoveAll(feedback => feedback.Id == subjectId);
+        }
+    }
+
+    /// <summary>
+    /// A generic action that counts its runs and completes when the test says so.
+    /// </summary>
+    public class GenericAction : GenericScheduledAction
+    {
+        private readonly string _name;
+        private Action<GenericScheduledAction> _completed;
+
+        public GenericAction(string name, DateTime nextEvent)
+        {
+            _name = name;
+            NextEvent = nextEvent;
+        }
+
+        public DateTime NextEvent { get; set; }
+
+        public int Runs { get; private set; }
+
+        public override string Name
+        {
+            get { return _name; }
+        }
+
+        public override DateTime CalculateNextEvent()
+        {
+            return NextEvent;
+        }
+
+        public override void Execute(Action<GenericScheduledAction> completed)
+        {
+            Runs++;
+            _completed = completed;
+        }
+
+        public void Complete()
+        {
+            _completed(this);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using Solution.ServiceCore.ServiceInterface;
 
@@ -9,6 +10,7 @@ namespace Solution.ServiceCore.Wcf
     /// The schedule info service. Its clients are shared by all instances, so that the schedule's
     /// own instance sends to every client that the host's instances have connected.
     /// </summary>
+    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class ScheduleInfoWcf : IScheduleInfoContract
     {
         private static readonly List<IScheduleInfoCallback> Clients = new List<IScheduleInfoCallback>();
@@ -23,7 +25,7 @@ namespace Solution.ServiceCore.Wcf
             var client = OperationContext.Current.GetCallbackChannel<IScheduleInfoCallback>();
             lock (Clients)
             {
-                if (!Clients.Contains(client))
+                if (!Clients.Any(known => ReferenceEquals(known, client)))
                 {
                     Clients.Add(client);
                 }
@@ -50,21 +52,27 @@ namespace Solution.ServiceCore.Wcf
         {
             lock (Clients)
             {
-                foreach (var client in Clients.ToArray())
-                {
-                    try
-                    {
-                        send(client);
-                    }
-                    catch (CommunicationException)
-                    {
-                        Clients.Remove(client);
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                        Clients.Remove(client);
-                    }
-                }
+                Clients.RemoveAll(client => !TrySend(client, send));
+            }
+        }
+
+        /// <summary>
+        /// Sends to the client; false where its channel is gone.
+        /// </summary>
+        private static bool TrySend(IScheduleInfoCallback client, Action<IScheduleInfoCallback> send)
+        {
+            try
+            {
+                send(client);
+                return true;
+            }
+            catch (CommunicationException)
+            {
+                return false;
+            }
+            catch (ObjectDisposedException)
+            {
+                return false;
             }
         }
     }

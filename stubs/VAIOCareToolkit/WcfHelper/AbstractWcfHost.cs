@@ -27,7 +27,9 @@ namespace VAIOCareToolkit.WcfHelper
         {
             if (_host != null)
             {
-                _host.Close();
+                // Aborted rather than closed: under Mono, ServiceHost.Close() at times waits out its
+                // one-minute timeout; either way the host stops listening and its sessions end.
+                _host.Abort();
                 _host = null;
             }
         }
