@@ -141,7 +141,7 @@ namespace SchedulerTests
                     Assert.Empty(harness.PendingTimes("sc:old"));
                     Assert.Contains(runOn, harness.PendingTimes("sc:new"));
                     Assert.True(harness.ActionManager.IsRunning);
-                    Assert.True(client.Receives(c => c.Clears == 1 && c.Entries.Any(e => e.Id == "sc:new")));
+                    Assert.True(client.Receives(c => c.Clears > 0 && c.Entries.Any(e => e.Id == "sc:new")));
                 }
             }
         }

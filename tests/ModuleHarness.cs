@@ -189,12 +189,26 @@ namespace SchedulerTests
         public int Packets;
         public int Clears;
 
+        /// <summary>
+        /// Connects and asks to synchronize until the first packet comes: under Mono, the first
+        /// channel of a process at times never dispatches what it is sent.
+        /// </summary>
         public static ScheduleClient Synchronize()
         {
             var client = new ScheduleClient();
-            client._factory = new DuplexChannelFactory<IScheduleInfoContract>(new InstanceContext(client), new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(AppCore.WcfHosts.AddressOf("Solution.Scheduler")));
-            client._factory.CreateChannel().StartSynchronization();
+            for (var attempt = 0; attempt < 3; attempt++)
+            {
+                client._factory = new DuplexChannelFactory<IScheduleInfoContract>(new InstanceContext(client), new NetTcpBinding(SecurityMode.None),
+                    new EndpointAddress(AppCore.WcfHosts.AddressOf("Solution.Scheduler")));
+                var channel = client._factory.CreateChannel();
+                ((IClientChannel)channel).Open();
+                channel.StartSynchronization();
+                if (client.Receives(c => c.Packets > 0))
+                {
+                    break;
+                }
+            }
+
             return client;
         }
 
@@ -218,11 +232,11 @@ namespace SchedulerTests
         }
 
         /// <summary>
-        /// Waits up to 30 seconds for the condition that the client's messages should meet.
+        /// Waits up to 10 seconds for the condition that the client's messages should meet.
         /// </summary>
         public bool Receives(Func<ScheduleClient, bool> condition)
         {
-            return SpinWait.SpinUntil(() => { lock (Entries) return condition(this); }, 30000);
+            return SpinWait.SpinUntil(() => { lock (Entries) return condition(this); }, 10000);
         }
     }
 

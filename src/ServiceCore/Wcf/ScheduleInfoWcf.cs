@@ -66,11 +66,7 @@ namespace Solution.ServiceCore.Wcf
                 send(client);
                 return true;
             }
-            catch (CommunicationException)
-            {
-                return false;
-            }
-            catch (ObjectDisposedException)
+            catch (Exception)
             {
                 return false;
             }
