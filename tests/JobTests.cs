@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
-using Solution.InferenceEngineCore.Reasoners;
 using Solution.ServiceCore.Actions;
 using Solution.ServiceCore.Helpers;
 using Solution.Types.InferenceEngine.Enums;
@@ -61,34 +60,24 @@ namespace SchedulerTests
         [Fact]
         public void DueDiagnostic_RunsReportsItsResultAndIsRescheduledAfterItsInterval()
         {
-            var notes = new List<string>();
-            Action<string> saved = notes.Add;
-            ResovledSolutionReasoner.NoteSaved += saved;
-            try
+            using (var harness = new ModuleHarness())
             {
-                using (var harness = new ModuleHarness())
-                {
-                    harness.Knowledge.Diagnostics.Add(Diagnostic("sc:resolved", lifeCycle: DiagnosticLifeCycle.ResolvedSymptom));
-                    harness.Publish("InferenceEngineInitialized");
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:resolved", lifeCycle: DiagnosticLifeCycle.ResolvedSymptom));
+                harness.Publish("InferenceEngineInitialized");
 
-                    harness.Schedule.RunWorkers();
-                    Assert.Equal(new[] { "sc:resolved" }, harness.RunIds);
-                    Assert.Empty(harness.PendingTimes("sc:resolved"));
+                harness.Schedule.RunWorkers();
+                Assert.Equal(new[] { "sc:resolved" }, harness.RunIds);
+                Assert.Empty(harness.PendingTimes("sc:resolved"));
 
-                    var completed = DateTime.UtcNow;
-                    harness.Complete("sc:resolved", true);
+                var completed = DateTime.UtcNow;
+                harness.Complete("sc:resolved", true);
 
-                    var result = Assert.Single(harness.PublishedAs("AssertDiagnosticResult"));
-                    Assert.Equal("True", result.Parameter);
-                    Assert.Equal("sc:resolved", ((PowerShellExecutionResultPayload)result.Data).Knowledge.Id);
-                    Assert.Equal(new[] { "sc:resolved" }, notes);
-                    Assert.InRange(Assert.Single(harness.PendingTimes("sc:resolved")), completed.AddSeconds(3599), DateTime.UtcNow.AddHours(1));
-                    Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
-                }
-            }
-            finally
-            {
-                ResovledSolutionReasoner.NoteSaved -= saved;
+                var result = Assert.Single(harness.PublishedAs("AssertDiagnosticResult"));
+                Assert.Equal("True", result.Parameter);
+                Assert.Equal("sc:resolved", ((PowerShellExecutionResultPayload)result.Data).Knowledge.Id);
+                Assert.Equal(new[] { "sc:resolved" }, harness.Notes);
+                Assert.InRange(Assert.Single(harness.PendingTimes("sc:resolved")), completed.AddSeconds(3599), DateTime.UtcNow.AddHours(1));
+                Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
             }
         }
 
@@ -128,21 +117,16 @@ namespace SchedulerTests
             {
                 harness.Knowledge.Diagnostics.Add(Diagnostic("sc:old"));
                 harness.Publish("InferenceEngineInitialized");
-                using (var client = ScheduleClient.Synchronize())
-                {
-                    Assert.True(client.Receives(c => c.Entries.Any(e => e.Id == "sc:old")));
-                    var runOn = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                    harness.Knowledge.Diagnostics[0] = Diagnostic("sc:new", delaySeconds: 30);
-                    harness.Knowledge.PersistedSchedule.Add(new ScheduleKnowledge { Id = "sc:new", RunOn = runOn });
+                var runOn = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                harness.Knowledge.Diagnostics[0] = Diagnostic("sc:new", delaySeconds: 30);
+                harness.Knowledge.PersistedSchedule.Add(new ScheduleKnowledge { Id = "sc:new", RunOn = runOn });
 
-                    harness.Publish("KnowledgeStoreUpdated");
+                harness.Publish("KnowledgeStoreUpdated");
 
-                    Assert.Equal(2, harness.DiagnosticsAsked);
-                    Assert.Empty(harness.PendingTimes("sc:old"));
-                    Assert.Contains(runOn, harness.PendingTimes("sc:new"));
-                    Assert.True(harness.ActionManager.IsRunning);
-                    Assert.True(client.Receives(c => c.Clears > 0 && c.Entries.Any(e => e.Id == "sc:new")));
-                }
+                Assert.Equal(2, harness.DiagnosticsAsked);
+                Assert.Empty(harness.PendingTimes("sc:old"));
+                Assert.Contains(runOn, harness.PendingTimes("sc:new"));
+                Assert.True(harness.ActionManager.IsRunning);
             }
         }
 
@@ -186,7 +170,7 @@ namespace SchedulerTests
         }
 
         [Fact]
-        public void ScheduleInfoClient_ReceivesThePendingScheduleThenEachChange()
+        public void ScheduleInfoClient_ReceivesThePendingScheduleThenEachChangeAndClear()
         {
             using (var harness = new ModuleHarness())
             {
@@ -201,6 +185,9 @@ namespace SchedulerTests
 
                     harness.Schedule.AddGenericTaskToSchedule(new GenericAction("ga:second", DateTime.UtcNow.AddHours(2)));
                     Assert.True(client.Receives(c => c.Entries.Any(e => e.Id == "ga:second")));
+
+                    harness.Publish("KnowledgeStoreUpdated");
+                    Assert.True(client.Receives(c => c.Clears > 0));
                 }
             }
         }

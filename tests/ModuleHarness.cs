@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using Solution.InferenceEngineCore.Reasoners;
 using Solution.SchedulerBL;
 using Solution.SchedulerBL.ActionManager;
 using Solution.ServiceCore.Actions;
@@ -40,6 +41,7 @@ namespace SchedulerTests
             PersistedSchedule = new List<ScheduleKnowledge>()
         };
 
+        public readonly List<string> Notes = new List<string>();
         public readonly List<CrossPluginCommandXME> Published = new List<CrossPluginCommandXME>();
         public readonly List<ActionSynchronizationObject<DiagnosticActionKnowledge>> Runs = new List<ActionSynchronizationObject<DiagnosticActionKnowledge>>();
         public readonly CompositionContainer Container = new CompositionContainer(new AssemblyCatalog(typeof(ModuleInit).Assembly));
@@ -56,6 +58,7 @@ namespace SchedulerTests
             AppCore.WcfHosts.BaseAddress = "net.tcp://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
             port.Stop();
 
+            ResovledSolutionReasoner.NoteSaved += Notes.Add;
             CrossModuleCommunication<CrossPluginCommandXME>.Subscribe(command => { lock (Published) Published.Add(command); });
             CrossModuleCommunication<CrossPluginCommandXME>.Answer("Solution.InferenceEngineBL", command =>
             {
@@ -146,6 +149,7 @@ namespace SchedulerTests
         public void Dispose()
         {
             Publish("shutdownapp");
+            ResovledSolutionReasoner.NoteSaved -= Notes.Add;
             CrossModuleCommunication<CrossPluginCommandXME>.Reset();
             CrossModuleCommunication<CrossPluginActionCommandXME>.Reset();
             Container.Dispose();

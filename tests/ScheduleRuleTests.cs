@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Solution.InferenceEngineCore.Reasoners;
 using Solution.Types.InferenceEngine.Enums;
 using Solution.Types.InferenceEngine.KnowledgeClasses;
 using Xunit;
@@ -91,26 +90,16 @@ namespace SchedulerTests
         [Fact]
         public void FirstResult_ThatIsNotABool_CountsAsNotFound()
         {
-            var notes = new List<string>();
-            Action<string> saved = notes.Add;
-            ResovledSolutionReasoner.NoteSaved += saved;
-            try
+            using (var harness = new ModuleHarness())
             {
-                using (var harness = new ModuleHarness())
-                {
-                    harness.Knowledge.Diagnostics.Add(Diagnostic("sc:resolved", lifeCycle: DiagnosticLifeCycle.ResolvedSymptom));
-                    harness.Publish("InferenceEngineInitialized");
-                    harness.Schedule.RunWorkers();
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:resolved", lifeCycle: DiagnosticLifeCycle.ResolvedSymptom));
+                harness.Publish("InferenceEngineInitialized");
+                harness.Schedule.RunWorkers();
 
-                    harness.Complete("sc:resolved", "yes");
+                harness.Complete("sc:resolved", "yes");
 
-                    Assert.Equal("False", Assert.Single(harness.PublishedAs("AssertDiagnosticResult")).Parameter);
-                    Assert.Empty(notes);
-                }
-            }
-            finally
-            {
-                ResovledSolutionReasoner.NoteSaved -= saved;
+                Assert.Equal("False", Assert.Single(harness.PublishedAs("AssertDiagnosticResult")).Parameter);
+                Assert.Empty(harness.Notes);
             }
         }
 
