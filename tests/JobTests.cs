@@ -54,6 +54,12 @@ namespace SchedulerTests
                 Assert.Equal(new[] { "sc:unhandled" }, harness.Builder.UnhandledDiagnostics.Select(d => d.Knowledge.Id));
                 Assert.True(harness.ActionManager.IsRunning);
                 Assert.Equal(5000, harness.ActionManager.ActivityTimerInterval);
+
+                // A worker cycle that throws leaves the timer running: the due diagnostic is asked for again.
+                harness.Started = run => { if (harness.Runs.Count == 1) throw new InvalidOperationException(); };
+                harness.Schedule.AddDiagnosticsToSchedule(new DiagnosticAction(Diagnostic("sc:due")), true);
+                harness.ActionManager.ActivityTimerInterval = 10;
+                Assert.True(SpinWait.SpinUntil(() => harness.Runs.Count > 1, 10000));
             }
         }
 
@@ -78,6 +84,15 @@ namespace SchedulerTests
                 Assert.Equal(new[] { "sc:resolved" }, harness.Notes);
                 Assert.InRange(Assert.Single(harness.PendingTimes("sc:resolved")), completed.AddSeconds(3599), DateTime.UtcNow.AddHours(1));
                 Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
+
+                // A run that completes on the PowerShell module's thread while the worker cycle still holds the schedule.
+                Thread completing = null;
+                harness.Started = run => { completing = new Thread(() => harness.Complete("sc:fast", false)); completing.Start(); completing.Join(500); };
+                harness.Schedule.AddDiagnosticsToSchedule(new DiagnosticAction(Diagnostic("sc:fast")), true);
+                harness.Schedule.RunWorkers();
+                completing.Join();
+                Assert.Empty(harness.Schedule.RunningDiagnosticsQueue);
+                Assert.Single(harness.PendingTimes("sc:fast"));
             }
         }
 
@@ -88,8 +103,12 @@ namespace SchedulerTests
             {
                 var waiting = Diagnostic("sc:waiting", interval: 1, unit: IntervalUnit.Seconds);
                 var inferred = Diagnostic("sc:inferred");
-                harness.Knowledge.Diagnostics.AddRange(new[] { waiting, inferred, Diagnostic("sc:unlisted") });
-                var engine = new InferenceEngine(waiting, inferred);
+                var bare = Diagnostic("sc:bare");
+                bare.GeneratesSymptomIds.Clear();
+                var orphan = Diagnostic("sc:orphan");
+                orphan.GeneratesSymptomIds[0] = "sy:other";
+                harness.Knowledge.Diagnostics.AddRange(new[] { waiting, inferred, Diagnostic("sc:unlisted"), bare, Diagnostic("sc:orphan") });
+                var engine = new InferenceEngine(waiting, inferred, bare, orphan);
                 engine.Agent.MissingFeedbacks.Add(new MissingFeedbackKnowledge { Id = "fb:waiting", Problem = "pr:waiting", AskForFeedbackOn = DateTime.UtcNow.AddDays(1) });
                 engine.Agent.InferredFeedbacks.Add(new InferredFeedbackKnowledge { Id = "fb:inferred", Problem = "pr:inferred", AskForFeedbackOn = DateTime.UtcNow.AddDays(-1) });
                 harness.Knowledge.InferenceEngine = engine;
@@ -97,7 +116,7 @@ namespace SchedulerTests
 
                 harness.Schedule.RunWorkers();
 
-                Assert.Equal(new[] { "sc:inferred" }, harness.RunIds);
+                Assert.Equal(new[] { "sc:inferred", "sc:bare", "sc:orphan" }, harness.RunIds);
                 Assert.Equal(new[] { "fb:inferred" }, engine.Retracted);
                 Assert.Equal(new[] { "sc:waiting" }, harness.Schedule.RestrainDiagnostics.Keys.Select(d => d.Knowledge.Id));
 
@@ -105,7 +124,7 @@ namespace SchedulerTests
                 Thread.Sleep(1100);
                 harness.Schedule.RunWorkers();
 
-                Assert.Equal(new[] { "sc:inferred", "sc:waiting" }, harness.RunIds);
+                Assert.Equal(new[] { "sc:inferred", "sc:bare", "sc:orphan", "sc:waiting" }, harness.RunIds);
                 Assert.Empty(harness.Schedule.RestrainDiagnostics);
             }
         }
@@ -166,6 +185,18 @@ namespace SchedulerTests
                 Assert.Empty(harness.Schedule.PendingDiagnostics);
                 Assert.False(harness.ActionManager.IsRunning);
                 Assert.ThrowsAny<Exception>(() => ScheduleClient.Synchronize());
+            }
+
+            using (var harness = new ModuleHarness())
+            {
+                // Shut down during a worker cycle: the timer stays stopped after the cycle.
+                harness.Knowledge.Diagnostics.Add(Diagnostic("sc:due"));
+                harness.Publish("InferenceEngineInitialized");
+                harness.Started = run => harness.Publish("shutdownapp");
+                harness.ActionManager.ActivityTimerInterval = 10;
+
+                Assert.True(SpinWait.SpinUntil(() => harness.Runs.Any(), 10000));
+                Assert.False(SpinWait.SpinUntil(() => harness.ActionManager.IsRunning, 500));
             }
         }
 

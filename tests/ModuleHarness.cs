@@ -47,6 +47,11 @@ namespace SchedulerTests
         public readonly CompositionContainer Container = new CompositionContainer(new AssemblyCatalog(typeof(ModuleInit).Assembly));
         public int DiagnosticsAsked;
 
+        /// <summary>
+        /// What the PowerShell module does with a run once it has it.
+        /// </summary>
+        public Action<ActionSynchronizationObject<DiagnosticActionKnowledge>> Started = run => { };
+
         private readonly Dictionary<BaseSynchronizationObject, CrossPluginActionCommandXME> _commands = new Dictionary<BaseSynchronizationObject, CrossPluginActionCommandXME>();
 
         public ModuleHarness(params Plugin[] plugins)
@@ -72,6 +77,7 @@ namespace SchedulerTests
                 ((DiagnosticAction)command.Data).SynchronizationObject = run;
                 _commands[run] = command;
                 Runs.Add(run);
+                Started(run);
                 return run;
             });
 

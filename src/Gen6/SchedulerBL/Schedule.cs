@@ -553,11 +553,13 @@ namespace Solution.SchedulerBL.ActionManager
             if (IsTheDiagnosticInTheInferencesDiagnosticList(InferenceEngine, action))
                 return true;
 
-            string symptom = action.Knowledge.GeneratesSymptomIds[0];
+            string symptom = action.Knowledge.GeneratesSymptomIds.FirstOrDefault();
             if (symptom == null)
                 return false;
 
             ProblemKnowledge problem = InferenceEngine.AllProblems.FirstOrDefault(p => p.SymptomIds.Contains(symptom));
+            if (problem == null)
+                return false;
 
             // Missing feedbacks are in the asserted..., so no need to check if currsor passed
             // Only check if the feedback is ours...
@@ -727,7 +729,7 @@ namespace Solution.SchedulerBL.ActionManager
         {
             _logger.Trace(">> Schedule.ReinstateScheduledDiagnostic()");
         
-            lock(InferSymptomLock)
+            lock(ExecutionLock)
             {
                 var actionSync = sync as ActionSynchronizationObject<DiagnosticActionKnowledge>;
 

@@ -25,6 +25,7 @@ namespace Solution.SchedulerBL.ActionManager
 
         private readonly LoggerEx _logger = LoggerEx.Instance;
         private readonly Timer _activityTimer;
+        private bool _started;
         
         /// <summary>
         /// Gets or sets the schdule builder instance.
@@ -135,8 +136,18 @@ namespace Solution.SchedulerBL.ActionManager
         {
             // With default elapsed interval, worker cycle execution cycles overlap and schedule turns into mess.
             _activityTimer.Stop();
-            _schedule.RunWorkers();
-            _activityTimer.Start();
+            try
+            {
+                _schedule.RunWorkers();
+            }
+            finally
+            {
+                lock (_activityTimer)
+                {
+                    if (_started)
+                        _activityTimer.Start();
+                }
+            }
         }
 
         #region public methods
@@ -162,8 +173,12 @@ namespace Solution.SchedulerBL.ActionManager
         public void Stop()
         {
             _logger.Trace(">> ActionManager.Stop()");
-            _activityTimer.Stop();
-            _activityTimer.Enabled = false;
+            lock (_activityTimer)
+            {
+                _started = false;
+                _activityTimer.Stop();
+                _activityTimer.Enabled = false;
+            }
             OnPropertyChanged("IsRunning");
             _logger.Trace("   ActivityTimer stopped");
             _logger.Trace("<< ActionManager.Stop()");
@@ -175,6 +190,7 @@ namespace Solution.SchedulerBL.ActionManager
         public void Start()
         {
             _logger.Trace(">> ActionManager.Start()");
+            _started = true;
             _activityTimer.Enabled = true;
             _activityTimer.Start();
             OnPropertyChanged("IsRunning");
