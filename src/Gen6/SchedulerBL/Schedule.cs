@@ -29,7 +29,6 @@ namespace Solution.SchedulerBL.ActionManager
         #region private variables
 
         private static readonly object ExecutionLock = new object();
-        private static readonly object InferSymptomLock = new object();
 
         private readonly LoggerEx _logger = LoggerEx.Instance;
         private readonly TimeSpan _longScheduleDuration = new TimeSpan(2, 0, 0); 
