@@ -404,14 +404,14 @@ namespace Solution.SchedulerBL.ActionManager
         /// <param name="runList">Diagnostics to run</param>
         protected virtual void ExecuteDiagnosticsInList(IEnumerable<DiagnosticAction> runList)
         {
-            FeedbackType iFBType = FeedbackType.None;
+            FeedbackType feedbackType = FeedbackType.None;
 
             //execute all diagnostics found
             foreach (DiagnosticAction action in runList)
             {
-                iFBType = FeedbackType.None;
+                feedbackType = FeedbackType.None;
 
-                if (!HasPendingFeedback(action, ref iFBType))
+                if (!HasPendingFeedback(action, ref feedbackType))
                 {
                     AskPowerShellAction("DiagnosticScriptExecution", action);
                     _runningDiagnosticsQueue.Add(action);
@@ -421,7 +421,7 @@ namespace Solution.SchedulerBL.ActionManager
                 {
                     try
                     {
-                        if (iFBType == FeedbackType.Explicit) 
+                        if (feedbackType == FeedbackType.Explicit) 
                         {
                             var combinedList = _pendingDiagnostics.SelectMany(coll => coll.Value, (coll, diag) => new { coll, diag });
                             var matchingDiagnostic = combinedList.Where(d => action.Knowledge.Id.Equals(d.diag.Knowledge.Id)).ToList();
@@ -459,7 +459,7 @@ namespace Solution.SchedulerBL.ActionManager
         /// </summary>
         private void IsTimeToExecuteDiagnosticAfterUserFeedbackNo()
         {
-            FeedbackType iFBType = FeedbackType.None;
+            FeedbackType feedbackType = FeedbackType.None;
             
             try
             {
@@ -470,8 +470,8 @@ namespace Solution.SchedulerBL.ActionManager
                 foreach (DiagnosticAction action in restrainExpireDiagnostics)
                 {
                     _logger.Debug("   IsTimeToExecuteDiagnosticAfterUserFeedbackNo :" + action.Knowledge.Id);
-                    iFBType = FeedbackType.None;
-                    if (!HasPendingFeedback(action, ref iFBType))
+                    feedbackType = FeedbackType.None;
+                    if (!HasPendingFeedback(action, ref feedbackType))
                     {
                         List<DiagnosticAction> pendingList = _pendingDiagnostics.SelectMany(kvp => kvp.Value).ToList();
                         if (!pendingList.Where(d => d.Knowledge.Id.Equals(action.Knowledge.Id)).Any())
@@ -520,7 +520,7 @@ namespace Solution.SchedulerBL.ActionManager
         /// <param name="inferenceEngine"></param>
         /// <param name="action"></param>
         /// <returns></returns>
-        private bool IsTheDiagnosticInTheInferencesDiagnosticList(ISolutionInferenceEngine inferenceEngine, DiagnosticAction action)
+        private bool IsTheDiagnosticMissingFromTheInferencesDiagnosticList(ISolutionInferenceEngine inferenceEngine, DiagnosticAction action)
         {
              var matched = inferenceEngine.Diagnostics.FirstOrDefault(p => p.Id.Equals(action.Knowledge.Id));
              if (matched == null)
@@ -549,7 +549,7 @@ namespace Solution.SchedulerBL.ActionManager
             feedbackType = FeedbackType.None;
 
             //This is a new Diagnostic execuation condition (#4), must check
-            if (IsTheDiagnosticInTheInferencesDiagnosticList(InferenceEngine, action))
+            if (IsTheDiagnosticMissingFromTheInferencesDiagnosticList(InferenceEngine, action))
                 return true;
 
             string symptom = action.Knowledge.GeneratesSymptomIds.FirstOrDefault();
