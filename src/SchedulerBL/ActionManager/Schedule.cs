@@ -116,8 +116,6 @@ namespace Solution.SchedulerBL.ActionManager
         {
             lock (ExecutionLock)
             {
-                DateTime? entryTime = null;
-
                 //test if the diagnostic is on demand
                 if (action.Knowledge.LifeCycle == DiagnosticLifeCycle.OnDemand)
                 {
@@ -129,8 +127,8 @@ namespace Solution.SchedulerBL.ActionManager
                 }
 
                 //only the diagnostics of daily, weekly or monthly schedule type can be added to the schedule
-                entryTime = CalculateDiagnosticEntryTime(_startDateTime, action, isInitialCreation);
-                AddDiagnosticsToTaskList(action, (DateTime)entryTime);
+                DateTime entryTime = CalculateDiagnosticEntryTime(_startDateTime, action, isInitialCreation);
+                AddDiagnosticsToTaskList(action, entryTime);
 
                 ScheduleDataPacket sdp = new ScheduleDataPacket();
                 sdp.AddRange ( new[] { new ScheduleData() { AskForFeedbackOn = null, Id = action.Knowledge.Id, NextRunOn = entryTime } });
@@ -447,7 +445,7 @@ namespace Solution.SchedulerBL.ActionManager
                     }
                     catch (Exception e)
                     {
-                        _logger.Debug("   IExecuteDiagnosticsInList add restrain list has exception" + e.Message.ToString());
+                        _logger.Debug("   IExecuteDiagnosticsInList add restrain list has exception" + e.Message);
                     }
                 }
             }
@@ -510,7 +508,7 @@ namespace Solution.SchedulerBL.ActionManager
             }
             catch (Exception e)
             {
-                _logger.Debug("   IsTimeToExecuteDiagnosticAfterUserFeedbackNo has exception : " + e.Message.ToString());
+                _logger.Debug("   IsTimeToExecuteDiagnosticAfterUserFeedbackNo has exception : " + e.Message);
             }
         }
 
@@ -750,10 +748,10 @@ namespace Solution.SchedulerBL.ActionManager
                     {
                         _logger.Trace("   Diagnostic {0} added to pending list", action.Knowledge.Title);
                         DateTime entryTime = CalculateDiagnosticEntryTime(DateTime.UtcNow, 
-                                                                          (DiagnosticAction)actionSync.Action, 
+                                                                          action, 
                                                                           false);
 
-                        AddDiagnosticsToTaskList((DiagnosticAction)actionSync.Action, entryTime);
+                        AddDiagnosticsToTaskList(action, entryTime);
                     }
                     else
                     {

@@ -61,7 +61,7 @@ namespace Solution.SchedulerBL.ActionManager
             var command = new CrossPluginCommandXME
                 {
                     Command = "GetDiagnosticsCommand",
-                    EventTarget = "Solution.InferenceEngineBL",
+                    EventTarget = InferenceEngineTarget,
                 };
             CrossModuleCommunication<CrossPluginCommandXME>.Ask(
                 command, PopulateDiagnosticsCallback);
