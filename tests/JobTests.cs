@@ -105,6 +105,7 @@ namespace SchedulerTests
                 var inferred = Diagnostic("sc:inferred");
                 var bare = Diagnostic("sc:bare");
                 bare.GeneratesSymptomIds.Clear();
+                // The engine lists sc:orphan with another symptom: no problem shows the one it is scheduled with.
                 var orphan = Diagnostic("sc:orphan");
                 orphan.GeneratesSymptomIds[0] = "sy:other";
                 harness.Knowledge.Diagnostics.AddRange(new[] { waiting, inferred, Diagnostic("sc:unlisted"), bare, Diagnostic("sc:orphan") });
